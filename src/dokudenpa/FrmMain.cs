@@ -127,6 +127,7 @@ namespace dokudenpa
             if (disposing && (components != null))
             {
                 components.Dispose();
+                notifyIcon.Dispose(); // Mono: NotifyIcon(IContainer)はcomponentsに入らない
             }
             base.Dispose(disposing);
         }
@@ -822,7 +823,7 @@ namespace dokudenpa
             int min = _ExecuteInt(this.defaultdbcmd);
             this.defaultdbcmd.CommandText = "DELETE FROM tangotbl WHERE count=" + min + ";";
             this.defaultdbcmd.ExecuteNonQuery();
-            this.defaultdbcmd.CommandText = "VACUUM tangotbl;";
+            this.defaultdbcmd.CommandText = "VACUUM;";
             this.defaultdbcmd.ExecuteNonQuery();
             _AnalyzeDB();
         }

@@ -1,0 +1,20 @@
+using System;
+using System.Windows.Forms;
+
+namespace dokudenpa
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            using (FrmMain frm = new FrmMain())
+            {
+                frm.fmo = new SSTPLib.FMO();
+                Application.Run(frm);
+            }
+        }
+    }
+}
