@@ -24,6 +24,7 @@ namespace dokudenpa
                 this.txtMain.Multiline = value;
                 this.txtMain.AcceptsReturn = value;
                 this.txtMain.ScrollBars = value ? ScrollBars.Both : ScrollBars.None;
+                this.ClientSize = new System.Drawing.Size(this.ClientSize.Width, value ? 256 : 80);
             }
         }
 

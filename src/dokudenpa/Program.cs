@@ -10,11 +10,9 @@ namespace dokudenpa
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            using (FrmMain frm = new FrmMain())
-            {
-                frm.fmo = new SSTPLib.FMO();
-                Application.Run(frm);
-            }
+            FrmMain frm = new FrmMain();
+            frm.fmo = new SSTPLib.FMO();
+            Application.Run(frm);
         }
     }
 }

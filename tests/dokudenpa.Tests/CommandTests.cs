@@ -78,7 +78,7 @@ namespace dokudenpa.Tests
                 Assert.Equal(Result + "Reference0: 1\r\nReference1: 8\r\n", h.Command("@SELECT COUNT(*) FROM tangotbl"));
                 Assert.Equal(Result + "Reference0: 1\r\nReference1: 天気|良い|です|2\r\n", h.Command("@SELECT main,pre,post,count FROM tangotbl WHERE main='天気'"));
                 Assert.Equal("", h.Command("analyze", false));
-                Assert.Equal("単語数 - 8", h.Tooltip);
+                Assert.Contains("Reference1: tangotbl", h.Command("@SELECT tbl FROM sqlite_stat1"));
                 h.Command("quit", false);
                 Assert.True(h.Main.IsDisposed);
             }, opt => { opt.isSQLEnable = true; opt.isExternalFileEnable = true; });

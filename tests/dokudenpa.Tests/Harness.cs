@@ -124,19 +124,28 @@ namespace dokudenpa.Tests
             Until(() => !Field<System.ComponentModel.BackgroundWorker>(Main, "bgwGakusyu").IsBusy && Tooltip.StartsWith("単語数"), "learning");
         }
 
-        /// <summary>Answers the next FrmText dialog with text, by OK or by Cancel.</summary>
-        public static void AnswerTextDialog(string text, bool ok)
+        /// <summary>Answers the next dialog with this title, from inside its modal loop.</summary>
+        public static void OnDialog(string title, Action<Form> answer)
         {
             System.Windows.Forms.Timer t = new System.Windows.Forms.Timer { Interval = 100 };
             t.Tick += (s, e) =>
             {
-                FrmText f = Application.OpenForms.OfType<FrmText>().FirstOrDefault();
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.Text == title && o.Visible);
                 if (f == null) return;
                 t.Stop();
-                f.txtMain.Text = text;
-                (ok ? f.AcceptButton : f.CancelButton).PerformClick();
+                answer(f);
             };
             t.Start();
+        }
+
+        /// <summary>Answers the next FrmText dialog with text, by OK or by Cancel.</summary>
+        public static void AnswerTextDialog(string text, bool ok)
+        {
+            OnDialog("学習", f =>
+            {
+                ((FrmText)f).txtMain.Text = text;
+                (ok ? f.AcceptButton : f.CancelButton).PerformClick();
+            });
         }
 
         /// <summary>Types a line into the command-line window (opened from the menu) and returns the

@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Reflection;
 using System.Text;
+using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml.Serialization;
 using Xunit;
 
@@ -67,11 +70,27 @@ namespace dokudenpa.Tests
                     h.WaitLearned();
                     Assert.Contains("天気", h.Command("@SELECT main FROM tangotbl WHERE main='天気'"));
 
-                    Harness.AnswerTextDialog("http://127.0.0.1:" + (port + 1) + "/", true);
-                    h.Menu("cMenuFromURL_Click");
+                    h.Command("gakusyufromurl http://127.0.0.1:" + (port + 1) + "/", false);
                     Assert.StartsWith("読み込みに失敗しました", h.Tooltip);
-                }, opt => opt.isSQLEnable = true);
+                }, opt => { opt.isSQLEnable = true; opt.isExternalFileEnable = true; });
             }
+        }
+
+        [Fact]
+        public void VersionInformationShowsTheWordCount()
+        {
+            Harness.Run(h =>
+            {
+                string message = null;
+                Harness.OnDialog("このプログラムについて...", f =>
+                {
+                    // Mono's message box draws its text: read it from the form's string fields
+                    message = string.Join(" ", f.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(x => x.FieldType == typeof(string)).Select(x => x.GetValue(f)));
+                    f.Close();
+                });
+                h.Menu("cmenuAbout_Click");
+                Assert.Contains("[単語数:0]", message);
+            });
         }
 
         [Fact]
