@@ -27,7 +27,7 @@ namespace SSTPLib
 				sb.Append("Reference").Append(i).Append(": ").Append(this.References[i]).Append("\r\n");
 			}
 			sb.Append("HWnd: ").Append(this.HWnd).Append("\r\n");
-			sb.Append("Charset: ").Append(new string[] { "UTF-8", "Shift_JIS", "EUC-JP", "ISO2022-JP" }[(int)this.CharSet]).Append("\r\n");
+			sb.Append("Charset: ").Append(new string[] { "UTF-8", "Shift_JIS", "EUC-JP", "ISO-2022-JP" }[(int)this.CharSet]).Append("\r\n");
 			sb.Append("\r\n");
 			return sb.ToString();
 		}
