@@ -95,7 +95,7 @@ namespace dokudenpa.Tests
                 h.Command("compact", false);
                 Assert.Equal("単語数 - 5", h.Tooltip);
                 Assert.Contains("Reference1: 0", h.Command("@SELECT COUNT(*) FROM tangotbl WHERE count=1"));
-                Assert.Contains("天気", h.Command("dokudenpa"));
+                Assert.Contains("今日は良い天気です", h.Command("dokudenpa 天気"));
             }, opt => opt.isSQLEnable = true);
         }
 

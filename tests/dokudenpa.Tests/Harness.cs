@@ -152,6 +152,8 @@ namespace dokudenpa.Tests
         /// reply shown for it, or "" when none comes.</summary>
         public string Command(string line, bool replyExpected = true)
         {
+            // FrmMain drops a reply while it is still sending the one before, as it would for a fast typist
+            Until(() => !Field<System.ComponentModel.BackgroundWorker>(Main, "bgwSendMessanger").IsBusy, "the previous reply");
             Menu("cmenuCommandLine_Click");
             TextBox input = Field<TextBox>(Main.frmCommand, "txtCommand");
             TextBox output = Field<TextBox>(Main.frmCommand, "txtResult");
@@ -159,11 +161,7 @@ namespace dokudenpa.Tests
             input.Text = line;
             Call(Main.frmCommand, "txtCommand_KeyDown", input, new KeyEventArgs(Keys.Enter));
             Func<string> reply = () => output.Text.Substring(start).Replace("> " + line + "\r\n", "");
-            if (!replyExpected)
-            {
-                Application.DoEvents();
-                return reply();
-            }
+            if (!replyExpected) return reply();
             Until(() => reply().Contains("Event:"), "the reply to " + line);
             return reply();
         }
