@@ -8,12 +8,11 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using dokudenpa;
 using Xunit;
 
 namespace dokudenpa.Tests
 {
-    /// <summary>One started program: FrmMain as Program.Main starts it, on a UI thread of its own,
+    /// <summary>One started program: FrmMain as Program.Main starts it, on the tests' UI thread,
     /// with its options file written first (the database in the test folder).</summary>
     internal sealed class Harness
     {
