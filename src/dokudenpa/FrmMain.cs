@@ -398,7 +398,7 @@ namespace dokudenpa
             {
                 lock (this.gakusyulist)
                 {
-                    this.gakusyulist = null;
+                    this.gakusyulist.Clear();
                 }
             }
 
@@ -607,12 +607,12 @@ namespace dokudenpa
 
         private void bgwDenpa_RunWorkerCompleted_IFDokudenpa1(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            this.bgwDenpa.RunWorkerCompleted -= bgwDenpa_RunWorkerCompleted_IFDokudenpa1;
             CreateDenpaArgument result = (CreateDenpaArgument)e.Result;
             if (result.result != "")
             {
                 _showBalloon(result.result);
             }
-            this.bgwDenpa.RunWorkerCompleted -= bgwDenpa_RunWorkerCompleted_IFDokudenpa1;
         }
 
         #endregion どくでんぱ
@@ -755,6 +755,8 @@ namespace dokudenpa
             int tangosuu = _GetTangoCount();
             Random rnd = new Random();
             int rndnum = rnd.Next(tangosuu) + 1;
+            _SetCommand(this.defaultdbcmd, "SELECT ROWID FROM tangotbl LIMIT 1 OFFSET @p0;", rndnum - 1);
+            rndnum = _ExecuteInt(this.defaultdbcmd);
             this.defaultdbcmd.CommandText = "SELECT main FROM tangotbl WHERE ROWID=" + rndnum + ";";
             string ret = (string)this.defaultdbcmd.ExecuteScalar();
             return ret;
@@ -768,6 +770,7 @@ namespace dokudenpa
             if (!fi.Exists) return;
             StreamReader sr = new StreamReader(fi.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite), System.Text.Encoding.GetEncoding("Shift-JIS"));
             string data = sr.ReadToEnd();
+            sr.Close();
             _Gakusyu(data);
         }
 
@@ -854,73 +857,78 @@ namespace dokudenpa
             string wrk = "";
             // DBのコネクション取得
             IDbCommand cmd = _InitDataBase(this.opt.databasename);
-            do
+            try
             {
-                //1テキスト処理して、あったら増やして、なかったらinsert
-                //setup
-                lock (this.gakusyulist)
+                do
                 {
-                    if (gakusyulist.Count == 0) break;
-                    wrk = gakusyulist[0];
-                    gakusyulist.RemoveAt(0);
-                    bgwGakusyu.ReportProgress(0);
-                }
-                if (bgwGakusyu.CancellationPending) break;
-                cmd.CommandText = "BEGIN TRANSACTION;";
-                cmd.ExecuteNonQuery();
-                GakusyuInput[] inputs = _Sanitize(wrk);
-
-                string mode = "";
-                for (int k = 0; k < inputs.Length; k++)
-                {
-                    if (inputs[k].type == GakusyuInputType.MODE)
+                    //1テキスト処理して、あったら増やして、なかったらinsert
+                    //setup
+                    lock (this.gakusyulist)
                     {
-                        mode = inputs[k].text;
-                        if (this.frmTrace.Visible) _Trace("mode:" + mode);
+                        if (gakusyulist.Count == 0) break;
+                        wrk = gakusyulist[0];
+                        gakusyulist.RemoveAt(0);
+                        bgwGakusyu.ReportProgress(0);
                     }
-                    else
+                    if (bgwGakusyu.CancellationPending) break;
+                    cmd.CommandText = "BEGIN TRANSACTION;";
+                    cmd.ExecuteNonQuery();
+                    GakusyuInput[] inputs = _Sanitize(wrk);
+
+                    string mode = "";
+                    for (int k = 0; k < inputs.Length; k++)
                     {
-                        //main start
-                        string[] sbs = _Wakati(inputs[k].text);
-                        StringBuilder sb = new StringBuilder();
-                        if (this.frmTrace.Visible) sb.Append('>');
-                        for (int i = 0; i < sbs.Length; i++)
+                        if (inputs[k].type == GakusyuInputType.MODE)
                         {
-                            string pre, post;
-                            string main = sbs[i];
-                            if (this.frmTrace.Visible)
-                            {
-                                sb.Append(main);
-                                sb.Append('|');
-                            }
-                            if (i == 0)
-                            {
-                                pre = "";
-                            }
-                            else
-                            {
-                                pre = sbs[i - 1];
-                            }
-                            if (i == sbs.Length - 1)
-                            {
-                                post = "";
-                            }
-                            else
-                            {
-                                post = sbs[i + 1];
-                            }
-                            //DBに問い合わせて、あったら＋１、なけりゃ作る
-                            _InsertOrCountUp(pre, main, post, mode, cmd);
+                            mode = inputs[k].text;
+                            if (this.frmTrace.Visible) _Trace("mode:" + mode);
                         }
-                        if (this.frmTrace.Visible) _Trace(sb.ToString());
-                        //main end
+                        else
+                        {
+                            //main start
+                            string[] sbs = _Wakati(inputs[k].text);
+                            StringBuilder sb = new StringBuilder();
+                            if (this.frmTrace.Visible) sb.Append('>');
+                            for (int i = 0; i < sbs.Length; i++)
+                            {
+                                string pre, post;
+                                string main = sbs[i];
+                                if (this.frmTrace.Visible)
+                                {
+                                    sb.Append(main);
+                                    sb.Append('|');
+                                }
+                                if (i == 0)
+                                {
+                                    pre = "";
+                                }
+                                else
+                                {
+                                    pre = sbs[i - 1];
+                                }
+                                if (i == sbs.Length - 1)
+                                {
+                                    post = "";
+                                }
+                                else
+                                {
+                                    post = sbs[i + 1];
+                                }
+                                //DBに問い合わせて、あったら＋１、なけりゃ作る
+                                _InsertOrCountUp(pre, main, post, mode, cmd);
+                            }
+                            if (this.frmTrace.Visible) _Trace(sb.ToString());
+                            //main end
+                        }
                     }
-                }
-                cmd.CommandText = "COMMIT TRANSACTION;";
-                cmd.ExecuteNonQuery();
-            } while (true);
-
-            cmd.Connection.Close();
+                    cmd.CommandText = "COMMIT TRANSACTION;";
+                    cmd.ExecuteNonQuery();
+                } while (true);
+            }
+            finally
+            {
+                cmd.Connection.Close();
+            }
         }
 
         /// <summary>DBに登録されてる単語数を取得</summary>
@@ -1216,6 +1224,7 @@ namespace dokudenpa
             cmd.ExecuteNonQuery();
             cmd.CommandText = "create index idx_tangotbl on tangotbl (main,pre,post,mode,count);";
             cmd.ExecuteNonQuery();
+            cncn.Close();
         }
 
         #endregion sqlite
@@ -1883,6 +1892,7 @@ namespace dokudenpa
                             case "lineend":
                                 sm.References = null;
                                 this.opt.lineend = value; //半角英数以外を認める
+                                _CheckOption();
                                 return;
                             case "balloon":
                                 sm.References = null;

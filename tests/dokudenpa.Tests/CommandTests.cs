@@ -61,6 +61,8 @@ namespace dokudenpa.Tests
                 h.Command("gakusyu (test)今日は良い天気です", false);
                 h.WaitLearned();
                 Assert.Contains("今日は良い天気です！", h.Command("dokudenpa 天気"));
+                h.Command("option lineend=", false);
+                Assert.Matches("今日は良い天気です[。！？]", h.Command("dokudenpa 天気"));
                 h.Command("mode other", false);
                 Assert.Contains("Reference0: none", h.Command("dokudenpa 天気"));
             });
