@@ -1587,7 +1587,7 @@ namespace dokudenpa
             head = head.ToLower().Replace('_', '-');
             if (head.IndexOf("\ncharset: shift-jis") != -1) return Encoding.GetEncoding("shift-jis");
             if (head.IndexOf("\ncharset: euc-jp") != -1) return Encoding.GetEncoding("euc-jp");
-            if (head.IndexOf("\ncharset: iso2022-jp") != -1) return Encoding.GetEncoding("iso2022-jp");
+            if (head.IndexOf("\ncharset: iso-2022-jp") != -1) return Encoding.GetEncoding("iso-2022-jp");
             if (head.IndexOf("\ncharset: utf-8") != -1) return Encoding.UTF8;
             return Encoding.UTF8;
         }
@@ -1663,8 +1663,8 @@ namespace dokudenpa
                     case "euc_jp":
                         scode = SSTPLib.SSTPCharset.EUCJP;
                         break;
-                    case "iso2022-jp":
-                    case "iso2022_jp":
+                    case "iso-2022-jp":
+                    case "iso_2022_jp":
                         scode = SSTPLib.SSTPCharset.ISO2022JP;
                         break;
                     default:
