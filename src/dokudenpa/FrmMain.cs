@@ -886,13 +886,13 @@ namespace dokudenpa
                         else
                         {
                             //main start
-                            string[] sbs = _Wakati(inputs[k].text);
+                            string[] words = _Wakati(inputs[k].text);
                             StringBuilder sb = new StringBuilder();
                             if (this.frmTrace.Visible) sb.Append('>');
-                            for (int i = 0; i < sbs.Length; i++)
+                            for (int i = 0; i < words.Length; i++)
                             {
                                 string pre, post;
-                                string main = sbs[i];
+                                string main = words[i];
                                 if (this.frmTrace.Visible)
                                 {
                                     sb.Append(main);
@@ -904,15 +904,15 @@ namespace dokudenpa
                                 }
                                 else
                                 {
-                                    pre = sbs[i - 1];
+                                    pre = words[i - 1];
                                 }
-                                if (i == sbs.Length - 1)
+                                if (i == words.Length - 1)
                                 {
                                     post = "";
                                 }
                                 else
                                 {
-                                    post = sbs[i + 1];
+                                    post = words[i + 1];
                                 }
                                 //DBに問い合わせて、あったら＋１、なけりゃ作る
                                 _InsertOrCountUp(pre, main, post, mode, cmd);
@@ -997,20 +997,20 @@ namespace dokudenpa
         {
             string ret;
             // DBのコネクション取得（別スレッド実行のため、DBへのコネクションは共有しないこと）
-            IDbCommand cmd3 = _InitDataBase(this.opt.databasename);
-            string text2 = null;
-            string kwd3 = null;
+            IDbCommand cmd = _InitDataBase(this.opt.databasename);
+            string prevkwd = null;
+            string firstkwd = null;
 
             do
             {
                 if (this.bgwDenpa.CancellationPending) break;// CancelAsyncを発行された
-                ret = _GetRensa(ref kwd, text2, isPre, false, cmd3, mode);
+                ret = _GetRensa(ref kwd, prevkwd, isPre, false, cmd, mode);
                 if (isPre)
                 {
                     if (isFirst)
                     {
                         sb.Append(kwd);
-                        kwd3 = kwd;
+                        firstkwd = kwd;
                         looplist.Add(kwd);
                     }
                 }
@@ -1027,16 +1027,16 @@ namespace dokudenpa
                 if (this.frmTrace.Visible) _Trace("<<" + sb.ToString());
                 if (sb.Length > this.opt.maxlength) break; //文字数オーバー
                 isFirst = false;
-                text2 = kwd;
+                prevkwd = kwd;
                 kwd = ret;
             } while (true);
-            kwd = kwd3;
+            kwd = firstkwd;
 
-            cmd3.Connection.Close();
+            cmd.Connection.Close();
         }
 
         /// <summary>DBから調べる 返し値はstringが毒電波　refのkeywordはtext</summary>
-        private string _GetRensa(ref string keyword, string keyword2, bool isPre, bool like, IDbCommand cmd3, string mode)
+        private string _GetRensa(ref string keyword, string keyword2, bool isPre, bool like, IDbCommand cmd, string mode)
         {
             string wherestr;
             if (keyword2 == null || keyword2 == "")
@@ -1082,12 +1082,12 @@ namespace dokudenpa
             {
                 wherestr += " AND mode like '%' || @p2 || '%'";
             }
-            _SetCommand(cmd3, "SELECT SUM(count) FROM tangotbl" + wherestr + ";", keyword, keyword2, mode);
-            int countsum = _ExecuteInt(cmd3);
+            _SetCommand(cmd, "SELECT SUM(count) FROM tangotbl" + wherestr + ";", keyword, keyword2, mode);
+            int countsum = _ExecuteInt(cmd);
             int rndnum = rand.Next(countsum);
 
-            _SetCommand(cmd3, "SELECT main,pre,post,count FROM tangotbl" + wherestr + " ORDER BY count DESC;", keyword, keyword2, mode);
-            IDataReader idr = cmd3.ExecuteReader();
+            _SetCommand(cmd, "SELECT main,pre,post,count FROM tangotbl" + wherestr + " ORDER BY count DESC;", keyword, keyword2, mode);
+            IDataReader idr = cmd.ExecuteReader();
             int scount = 0;
 
             string pre = "";
@@ -1150,9 +1150,9 @@ namespace dokudenpa
             var fullPath = System.IO.Path.Combine(System.Windows.Forms.Application.StartupPath, dbname);
 
             _CreateDataBaseIfNotExist(fullPath);
-            IDbConnection dbon = new SQLiteConnection("Data Source=" + fullPath + ";Synchronous=Off");
-            IDbCommand dbcmd = dbon.CreateCommand();
-            dbon.Open();
+            IDbConnection dbcon = new SQLiteConnection("Data Source=" + fullPath + ";Synchronous=Off");
+            IDbCommand dbcmd = dbcon.CreateCommand();
+            dbcon.Open();
             dbcmd.CommandTimeout = 120;
             return dbcmd;
         }
@@ -1217,14 +1217,14 @@ namespace dokudenpa
             }
 
             SQLiteConnection.CreateFile(dbname);
-            IDbConnection cncn = new SQLiteConnection("Data Source=" + dbname);
-            IDbCommand cmd = cncn.CreateCommand();
-            cncn.Open();
+            IDbConnection dbcon = new SQLiteConnection("Data Source=" + dbname);
+            IDbCommand cmd = dbcon.CreateCommand();
+            dbcon.Open();
             cmd.CommandText = "create table tangotbl (main\ttext,pre\ttext,post\ttext,mode\ttext,count\tinteger);";
             cmd.ExecuteNonQuery();
             cmd.CommandText = "create index idx_tangotbl on tangotbl (main,pre,post,mode,count);";
             cmd.ExecuteNonQuery();
-            cncn.Close();
+            dbcon.Close();
         }
 
         #endregion sqlite
@@ -1234,7 +1234,7 @@ namespace dokudenpa
         /// <summary>かな漢字カタカナごとに区切る</summary>
         private string[] _Wakati(string input)
         {
-            string[] isbns;
+            string[] words;
             if (this.opt.isMecabUse)
             {
                 try
@@ -1252,19 +1252,19 @@ namespace dokudenpa
                             return new string[] { "" };
                         }
                     }
-                    isbns = outstr.Split(mecab_split, StringSplitOptions.RemoveEmptyEntries);
+                    words = outstr.Split(mecab_split, StringSplitOptions.RemoveEmptyEntries);
                 }
                 catch (Exception e)
                 {
                     _Output("Mecabでエラー発生：" + e.Message);
-                    isbns = new string[] { "" };
+                    words = new string[] { "" };
                 }
             }
             else
             {
                 return _Wakati_Simple(input);
             }
-            return isbns;
+            return words;
         }
 
         /// <summary>かな漢字カタカナごとに区切る</summary>
@@ -1325,15 +1325,15 @@ namespace dokudenpa
                 }
             }
 
-            int denzyoindex = 0;
+            int prevlength = 0;
             int length = sb.Length;
             do
             {
-                denzyoindex = length;
+                prevlength = length;
                 _checkPost(outputs, sb);
                 length = sb.Length;
             }
-            while (denzyoindex != length);
+            while (prevlength != length);
 
             outputs.Add(sb.ToString());
             for (int i = 0; i < outputs.Count; i++)
