@@ -668,11 +668,9 @@ namespace dokudenpa
 
         private void bgwGakusyu_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
-            int img = 0;
             lock (this.gakusyulist)
             {
-                img = this.gakusyulist.Count;
-                if (img == 0)
+                if (this.gakusyulist.Count == 0)
                 {
                     _ResetOutput();
                 }
@@ -685,11 +683,9 @@ namespace dokudenpa
 
         private void bgwGakusyu_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
         {
-            int num = 0;
             lock (this.gakusyulist)
             {
-                num = this.gakusyulist.Count;
-                _Output("学習中...残り" + num);
+                _Output("学習中...残り" + this.gakusyulist.Count);
             }
         }
         #endregion 学習
@@ -722,8 +718,7 @@ namespace dokudenpa
 
         private void _ResetOutput()
         {
-            int num = _GetTangoCount();
-            _Output("単語数 - " + num);
+            _Output("単語数 - " + _GetTangoCount());
         }
         #endregion 出力
 
@@ -758,8 +753,7 @@ namespace dokudenpa
             _SetCommand(this.defaultdbcmd, "SELECT ROWID FROM tangotbl LIMIT 1 OFFSET @p0;", rndnum - 1);
             rndnum = _ExecuteInt(this.defaultdbcmd);
             this.defaultdbcmd.CommandText = "SELECT main FROM tangotbl WHERE ROWID=" + rndnum + ";";
-            string ret = (string)this.defaultdbcmd.ExecuteScalar();
-            return ret;
+            return (string)this.defaultdbcmd.ExecuteScalar();
         }
         #endregion 毒電波
 
@@ -807,8 +801,7 @@ namespace dokudenpa
             byte[] bytes = ms.ToArray();
             Encoding enc = _GetCode(bytes);
             if (enc == null) enc = Encoding.UTF8;
-            string sr = enc.GetString(bytes);
-            _Gakusyu(sr);
+            _Gakusyu(enc.GetString(bytes));
         }
 
         private void _AnalyzeDB()
@@ -937,8 +930,7 @@ namespace dokudenpa
         {
             if (this.defaultdbcmd == null) return 0;
             this.defaultdbcmd.CommandText = "SELECT COUNT(*) FROM tangotbl;";
-            int countsum = _ExecuteInt(this.defaultdbcmd);
-            return countsum;
+            return _ExecuteInt(this.defaultdbcmd);
         }
 
         #endregion 学習
@@ -985,8 +977,7 @@ namespace dokudenpa
                 return "none";
             }
             Random rnd = new Random();
-            int denzyo = (int)opt.lineend[rnd.Next(opt.lineend.Length)];
-            ret += (char)denzyo;
+            ret += opt.lineend[rnd.Next(opt.lineend.Length)];
             if (ret.Length == 0) return "none";
             return ret;
         }
@@ -1196,7 +1187,6 @@ namespace dokudenpa
             {
                 long? obj = (long?)idr[0];
                 long? robj = (long?)idr[1];
-                count = 0;
                 if (obj.HasValue)
                 {
                     count = (int)obj.Value;
@@ -1364,7 +1354,7 @@ namespace dokudenpa
         /// <summary>ひらがなかカナか漢字か轟かすとか</summary>
         private MOJITYPE _GetMojiType(char c)
         {
-            if ((int)c == 0x30FB)
+            if (c == 0x30FB)
             {
                 return MOJITYPE.SPECIAL;
             }
@@ -1377,15 +1367,15 @@ namespace dokudenpa
                 return MOJITYPE.SPECIAL_PRE;
             }
 
-            if ((int)c >= 0x3040 && (int)c <= 0x309F)
+            if (c >= 0x3040 && c <= 0x309F)
             {
                 return MOJITYPE.HIRAGANA;
             }
-            if ((int)c >= 0x30A0 && (int)c <= 0x30FF)
+            if (c >= 0x30A0 && c <= 0x30FF)
             {
                 return MOJITYPE.KATAKANA;
             }
-            if ((int)c >= 0x4E00 && (int)c <= 0x9FFF)
+            if (c >= 0x4E00 && c <= 0x9FFF)
             {
                 return MOJITYPE.KANJI;
             }
@@ -1597,9 +1587,7 @@ namespace dokudenpa
         {
             if (m.Msg == WM_COPYDATA)
             {
-                COPYDATASTRUCT cds = new COPYDATASTRUCT();
-
-                cds = (COPYDATASTRUCT)Marshal.PtrToStructure(m.LParam, typeof(COPYDATASTRUCT));
+                COPYDATASTRUCT cds = (COPYDATASTRUCT)Marshal.PtrToStructure(m.LParam, typeof(COPYDATASTRUCT));
                 if (cds.cbData > 0)
                 {
                     byte[] buff = new byte[cds.cbData];
@@ -1643,7 +1631,7 @@ namespace dokudenpa
             if (!prop.ContainsKey("Event")) return;
             if (!prop.ContainsKey("Reference0")) return;
             int hwnd;
-            int.TryParse(prop["Reference0"].ToString(), out hwnd);
+            int.TryParse(prop["Reference0"], out hwnd);
 
             SSTPLib.SSTPCharset scode = 0;
             if (prop.ContainsKey("Charset"))
@@ -1678,7 +1666,7 @@ namespace dokudenpa
             sm.HWnd = (int)this.Handle;
             sm.Method = SSTPLib.SSTPMethod.Send;
             sm.References = null;
-            data = prop["Event"].ToString();
+            data = prop["Event"];
             if (data == "OnDokudenpaCommand")
             {
                 if (!prop.ContainsKey("Reference1")) return;
